@@ -30,7 +30,7 @@ internal partial class FenveTecClient
                 return jObject;
             }
 
-            bool flag = args.ContainsKey("activeOnly") && args["activeOnly"].Value<bool>();
+            bool flag = !args.ContainsKey("activeOnly") || args["activeOnly"].Value<bool>();
             args["activeOnly"] = flag;
             jObject = ListOrders(args);
         }
@@ -432,5 +432,10 @@ internal partial class FenveTecClient
             LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
             return jObject;
         }
+    }
+
+    // GetQuote subscribes this so that NinjaTrader streams the instrument's market data; the quote reads instrument.MarketData
+    private void OnMarketData(object sender, MarketDataEventArgs e)
+    {
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using NinjaTrader.Gui;
-using NinjaTrader.Gui.NinjaScript;
 using System.Linq;
 using System.Xml;
 using System.Net.Http;
@@ -8,11 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
-using NinjaTrader.Code;
 using NinjaTrader.NinjaScript.AddOns;
-using NinjaTrader.NinjaScript.AddOns.FenveTec;
-using NinjaTrader.NinjaScript.AddOns.FenveTec.WebSocket;
-using NinjaTrader.NinjaScript.AddOns.FenveTec.Push;
 using Path = System.IO.Path;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;

@@ -16,7 +16,6 @@ using NinjaTrader.Cbi;
 using NinjaTrader.Gui;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.AddOns;
-using NinjaTrader.NinjaScript.Strategies;
 #endregion
 
 namespace NinjaTrader.NinjaScript.AddOns
@@ -198,6 +197,84 @@ namespace NinjaTrader.NinjaScript.AddOns
 				                               { "displayName", order.GetOwnerStrategy()?.DisplayName }
 				                           } }
 			};
+
+			return json;
+		}
+
+		JObject GetStrategyJson (StrategyBase strategy)
+		{
+			JObject json = new JObject
+			{
+				{ "id",           strategy.Id.ToString() },
+				{ "name",         strategy.Name },
+				{ "displayName",  strategy.DisplayName },
+				{ "isTerminal",   strategy.IsTerminal },
+				{ "orders",       new JArray (strategy.Orders.Select (o => o.OrderId)) }
+			};
+
+			return json;
+		}
+
+		// A queued event for the server: what happened, when, and the item's JSON under the same name
+		JObject GetEventData (string type, JToken item)
+		{
+			return new JObject
+			{
+				{ "type",       type },
+				{ "timestamp",  DateTime.Now.ToString ("o") },
+				{ "epoch",      GetUnixEpochTime (DateTime.Now) },
+				{ type,         item }
+			};
+		}
+
+		JObject GetPositionData (Position position)
+		{
+			return GetEventData ("position", GetPositionJson (position));
+		}
+
+		JObject GetOrderData (Order order)
+		{
+			return GetEventData ("order", GetOrderJson (order));
+		}
+
+		JObject GetExecutionData (Execution execution)
+		{
+			return GetEventData ("execution", GetExecutionJson (execution));
+		}
+
+		JObject GetAccountItemData (Account account, AccountItemEventArgs e)
+		{
+			return GetEventData ("accountItem", new JObject { { "account", account.Name }, { "item", e.AccountItem.ToString() }, { "value", e.Value } });
+		}
+
+		JObject GetAccountStatusData (Account account, AccountStatusEventArgs e)
+		{
+			return GetEventData ("accountStatus", new JObject { { "account", account.Name }, { "status", e.Status.ToString() } });
+		}
+
+		// Snapshot of every account: each part named in the comma list, orders and executions within lookbackTime seconds
+		JObject GetSummaryData (string snapshot, int lookbackTime)
+		{
+			DateTime now = DateTime.Now;
+			JObject json = new JObject
+			{
+				{ "type",       "snapshot" },
+				{ "timestamp",  now.ToString ("o") },
+				{ "epoch",      GetUnixEpochTime (now) }
+			};
+
+			foreach (string option in snapshot.Split (','))
+			{
+				switch (option.Trim().ToLower())
+				{
+					case "positions":    json ["positions"]   = new JArray (Account.All.SelectMany (a => a.Positions).Select (GetPositionJson)); break;
+					case "orders":       json ["orders"]      = new JArray (Account.All.SelectMany (a => a.Orders).Where (o => (now - o.Time).TotalSeconds <= lookbackTime).Select (GetOrderJson)); break;
+					case "executions":   json ["executions"]  = new JArray (Account.All.SelectMany (a => a.Executions).Where (x => (now - x.Time).TotalSeconds <= lookbackTime).Select (GetExecutionJson)); break;
+					case "accounts":     json ["accounts"]    = new JArray (Account.All.Select (GetAccountJson)); break;
+					case "strategies":   json ["strategies"]  = new JArray (Account.All.SelectMany (a => a.Strategies).Where (s => !s.IsTerminal).Select (GetStrategyJson)); break;
+					case "performance":  json ["performance"] = SessionPerformance (new JObject()); break;
+				}
+			}
 
 			return json;
 		}

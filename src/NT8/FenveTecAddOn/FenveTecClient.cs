@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using NinjaTrader.Adapter;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui;
 using NinjaTrader.Gui.Tools;
@@ -159,6 +158,31 @@ namespace NinjaTrader.NinjaScript.AddOns
             SetNextTimerInterval();
             mainTimer.Enabled = true;
             SubscribeToEvents(subscriptions);
+        }
+
+        // Flushes the queued events and queues a snapshot, each when its time comes, then times the next tick
+        private void OnTimedEvent(object source, System.Timers.ElapsedEventArgs e)
+        {
+            if (DateTime.Now >= nextFlushTime)
+            {
+                FlushHttpRequests(source, e);
+                nextFlushTime = DateTime.Now.AddSeconds(flushTime);
+            }
+
+            if (DateTime.Now >= nextPulseTime)
+            {
+                QueueHttpRequest(GetSummaryData(snapshot, lookbackTime));
+                nextPulseTime = DateTime.Now.AddSeconds(pulseTime);
+            }
+
+            SetNextTimerInterval();
+            mainTimer.Start();
+        }
+
+        private void SetNextTimerInterval()
+        {
+            var next = nextFlushTime < nextPulseTime ? nextFlushTime : nextPulseTime;
+            mainTimer.Interval = Math.Max(1, (next - DateTime.Now).TotalMilliseconds);
         }
         
         private readonly object _evalIdsLock = new object();
@@ -326,13 +350,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
             }
 
+            // When NinjaTrader starts, connect only with remembered credentials that have Auto-Connect ticked
+            if (!showDialog && !autoStart) return;
+
             Application.Current.Dispatcher.Invoke(async () =>
             {
-                var dialog = new CredentialsDialog();
-                dialog.EmailTextBox.Text = email;
-                dialog.PasswordBox.Password = password;
-                dialog.RememberCheckbox.IsChecked = rememberMe;
-                dialog.AutoStartCheckbox.IsChecked = autoStart;
+                var dialog = new EmailPasswordDialog(email, password, rememberMe, autoStart);
 
                 var showingDialog = false;
 
@@ -351,12 +374,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                         isPrompting = false;
                         return;
                     }
+
+                    email = dialog.Email;
+                    password = dialog.Password;
+                    rememberMe = dialog.RememberMe;
+                    autoStart = dialog.AutoStart;
                 }
-                
-                email = dialog.EmailTextBox.Text;
-                password = dialog.PasswordBox.Password;
-                rememberMe = dialog.RememberCheckbox.IsChecked == true;
-                autoStart = dialog.AutoStartCheckbox.IsChecked == true;
                 dialog.Close();
 
                 var authenticateResult = await ValidateCredentials(email, password);
@@ -388,6 +411,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             await ReceiveMessagesAsync().ConfigureAwait(false);
                             
                             lastReconTime = GetUnixEpochTime(DateTime.Now);
+                            await AttemptReconnectAsync().ConfigureAwait(false);
                         }
                         else
                         {
@@ -401,6 +425,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                             });
                         }
                     });
+                }
+                else
+                {
+                    // Show the server's error, then the login dialog again
+                    MessageBox.Show(user?["error"]?.ToString() ?? "Invalid email or password. Please try again", "Authentication Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                    user = new JObject();
+                    isPrompting = false;
+                    await ShowAuthenticationDialogAsync(email, password, rememberMe, autoStart, true);
+                    return;
                 }
 
                 LogMessage($"Authentication Success", LogLevel.Info);
@@ -639,6 +672,24 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
         }
 
+        private async Task DisconnectWebSocketAsync()
+        {
+            lock (_lockObject)
+            {
+                user = new JObject(); // AttemptReconnectAsync stops
+            }
+
+            var receiveCts = cts;
+            keepAliveCts?.Cancel();
+            messageQueue.CompleteAdding();
+
+            if (webSocket.State == WebSocketState.Open)
+            {
+                await webSocket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Disconnect", CancellationToken.None).ConfigureAwait(false);
+            }
+            receiveCts?.Cancel();
+        }
+
         private async Task SendMessageAsync(JObject message)
         {
             if (webSocket == null || webSocket.State != WebSocketState.Open)
@@ -797,6 +848,26 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 semaphore.Release();
             }
+        }
+
+        // A command names a public JObject Name(JObject args) method; its answer goes back with the command's id
+        private void HandleWebSocketMessage(string message)
+        {
+            var json = JObject.Parse(message);
+
+            if (json.ContainsKey("motd"))
+                XTWindow.GetInstance().SetMotd(json["motd"].ToString());
+
+            var command = json["command"]?.ToString();
+            if (string.IsNullOrEmpty(command)) return;
+
+            XTWindow.GetInstance().IncrementSignalCount();
+            var method = GetType().GetMethod(command, new[] { typeof(JObject) });
+            var result = method != null && method.ReturnType == typeof(JObject)
+                ? (JObject)method.Invoke(this, new object[] { json["args"] as JObject ?? new JObject() })
+                : new JObject { { "error", $"Unknown command '{command}'" } };
+
+            _ = SendMessageAsync(new JObject { { "api", "websocket.response" }, { "id", json["id"] }, { "command", command }, { "data", result } });
         }
     }
 }

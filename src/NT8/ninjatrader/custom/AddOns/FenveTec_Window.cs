@@ -13,7 +13,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 	using System.Windows.Threading;
 	using NinjaTrader.Gui;
 	using NinjaTrader.Gui.Tools;
-	using NinjaTrader.Core.FloatingPoint;
 	
 	public class XTWindow : Window, IWorkspacePersistence
 	{
