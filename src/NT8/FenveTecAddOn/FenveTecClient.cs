@@ -157,6 +157,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             
             SetNextTimerInterval();
             mainTimer.Enabled = true;
+            UnsubscribeFromEvents(); // a reconnect subscribes again
             SubscribeToEvents(subscriptions);
         }
 
