@@ -49,11 +49,10 @@ namespace FenveTec.Tests
 
 			Assert.Empty(result);
 			Assert.Empty(sim101.Orders);
-			for (int i = 0; i < 50 && incoming.GetFiles().Length == 0; i++)
-				Thread.Sleep(20);
-			var file = Assert.Single(incoming.GetFiles("oif_*.txt"));
-			Thread.Sleep(50);
-			Assert.Equal("PLACE;Sim101;ES 03-27;BUY;1;MARKET;;;DAY;;;;", File.ReadAllText(file.FullName));
+			string written = null;
+			for (int i = 0; i < 100 && string.IsNullOrEmpty(written); i++, Thread.Sleep(20))
+				written = incoming.GetFiles("oif_*.txt").Select(f => File.ReadAllText(f.FullName)).SingleOrDefault();
+			Assert.Equal("PLACE;Sim101;ES 03-27;BUY;1;MARKET;;;DAY;;;;", written);
 		}
 
 		[Fact]
