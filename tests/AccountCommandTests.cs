@@ -30,7 +30,7 @@ namespace FenveTec.Tests
 			var strategy = new StrategyBase { Name = "Swing" };
 			sim102.Strategies.Add(strategy);
 
-			Assert.Empty(client.CloseStrategy(Args(new { strategyId = "-1" })));
+			Assert.Equal("Strategy '-1' not found", (string)client.CloseStrategy(Args(new { strategyId = "-1" }))["error"]);
 			Assert.False(strategy.IsTerminal);
 			Assert.Equal(strategy.Id.ToString(), (string)client.CloseStrategy(Args(new { strategyId = strategy.Id.ToString() }))["strategyId"]);
 			Assert.True(strategy.IsTerminal);

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using NinjaTrader.NinjaScript.AddOns;
 using Xunit;
@@ -47,6 +50,40 @@ namespace FenveTec.Tests
 			{
 				typeof(FenveTecClient).GetMethod("UnsubscribeFromEvents", flags).Invoke(client, null);
 				while (queue.TryDequeue(out _)) { }
+			}
+		}
+
+		[Fact]
+		public void KeepAlivePingWaitsWhileAMessageIsBeingSent()
+		{
+			var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+			var webSocket = typeof(FenveTecClient).GetField("webSocket", BindingFlags.NonPublic | BindingFlags.Static);
+			var pingInterval = typeof(FenveTecClient).GetField("pingInterval", flags);
+			var semaphore = (SemaphoreSlim)typeof(FenveTecClient).GetField("semaphore", flags).GetValue(client);
+			using (var server = new WebSocketPeer())
+			using (var socket = new ClientWebSocket())
+			using (var stop = new CancellationTokenSource())
+			{
+				socket.ConnectAsync(server.Uri, CancellationToken.None).Wait();
+				webSocket.SetValue(null, socket);
+				pingInterval.SetValue(client, 1);
+				semaphore.Wait(); // SendMessageAsync holds it while it sends
+				try
+				{
+					var keepAlive = (Task)typeof(FenveTecClient).GetMethod("KeepAliveAsync", flags).Invoke(client, new object[] { stop.Token });
+
+					Assert.Null(server.Next(TimeSpan.FromSeconds(2)));
+					semaphore.Release();
+					Assert.Equal("ping", server.Next(TimeSpan.FromSeconds(5)));
+					stop.Cancel();
+					Assert.True(keepAlive.Wait(TimeSpan.FromSeconds(5)));
+				}
+				finally
+				{
+					stop.Cancel();
+					webSocket.SetValue(null, null);
+					pingInterval.SetValue(client, 30);
+				}
 			}
 		}
 	}

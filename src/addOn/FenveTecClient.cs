@@ -89,6 +89,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 						}
 					}
 				}
+				result["error"] = (JToken)("Strategy '" + strategyId + "' not found");
 			}
 			catch (Exception ex)
 			{
@@ -380,7 +381,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					result["error"] = (JToken)"Order ID is required";
 					return result;
 				}
-				Order order = Account.All.SelectMany((Account a) => a.Orders).FirstOrDefault((Order o) => o.OrderId == orderId);
+				Order order = FindOrder((Order o) => o.OrderId == orderId);
 				if (order == null)
 				{
 					result["error"] = (JToken)("Order '" + orderId + "' not found");
@@ -603,7 +604,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					return result;
 				}
 				string orderId = args["orderId"].ToString();
-				Order order = Account.All.SelectMany((Account a) => a.Orders).FirstOrDefault((Order o) => o.OrderId == orderId);
+				Order order = FindOrder((Order o) => o.OrderId == orderId);
 				if (order == null)
 				{
 					result["error"] = (JToken)("Order '" + orderId + "' not found");

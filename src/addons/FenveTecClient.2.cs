@@ -417,11 +417,11 @@ Raw Values = {mgmt.ToString(Newtonsoft.Json.Formatting.Indented)}", LogLevel.Inf
     	private static void TryResetHttpClient()
         {
             long now = GetUnixEpochTime(DateTime.Now);
-            if (now - lastHttpClientCreation > 30000) // 30 Seconds between re-builds at most
+            lock (_lockObject)
             {
-                httpClient?.Dispose();
-                lock (_lockObject)
+                if (now - lastHttpClientCreation > 30000) // 30 Seconds between re-builds at most
                 {
+                    httpClient?.Dispose();
                     httpClient = CreateHttpClient(httpTimeout);
                     lastHttpClientCreation = now;
                 }
@@ -484,7 +484,7 @@ Raw Values = {mgmt.ToString(Newtonsoft.Json.Formatting.Indented)}", LogLevel.Inf
 				}
 				else if (r < httpQuotient)
 				{
-					await httpClient.PostAsync(apiBase + "/performance/report", content).ConfigureAwait(false);
+					(await httpClient.PostAsync(apiBase + "/performance/report", content).ConfigureAwait(false)).Dispose();
 				}
 				else
 				{

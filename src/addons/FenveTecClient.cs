@@ -371,12 +371,18 @@ namespace NinjaTrader.NinjaScript.AddOns
 			int retryCount = 0;
 			var jitter = new Random();
 
+			// The client disposes the content that it sends: each try sends a copy
+			var body    = await httpContent.ReadAsByteArrayAsync().ConfigureAwait (false);
+			var headers = httpContent.Headers.ToList();
+
 			while (retryCount < maxRetries)
 			{
 				HttpResponseMessage response = null;
 				try
 				{
-					response = await httpClient.PostAsync (recvUrl, httpContent).ConfigureAwait (false);
+					var content = new ByteArrayContent (body);
+					headers.ForEach (header => content.Headers.TryAddWithoutValidation (header.Key, header.Value));
+					response = await httpClient.PostAsync (recvUrl, content).ConfigureAwait (false);
 					if (response.IsSuccessStatusCode)
 					{
 						return response;

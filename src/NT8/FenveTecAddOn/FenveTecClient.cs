@@ -151,6 +151,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             nextPulseTime = DateTime.Now.AddSeconds(1);
             nextFlushTime = DateTime.Now.AddSeconds(flushTime);
 
+            mainTimer?.Dispose(); // a reconnect replaces the timer
             mainTimer = new System.Timers.Timer();
             mainTimer.Elapsed += OnTimedEvent;
             mainTimer.AutoReset = false;
@@ -568,7 +569,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                     if (webSocket?.State == WebSocketState.Open && !cancellationToken.IsCancellationRequested)
                     {
                         var buffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes("ping"));
-                        await webSocket.SendAsync(buffer, WebSocketMessageType.Text, true, cancellationToken);
+                        await semaphore.WaitAsync(cancellationToken); // one send at a time on the socket
+                        try
+                        {
+                            await webSocket.SendAsync(buffer, WebSocketMessageType.Text, true, cancellationToken);
+                        }
+                        finally
+                        {
+                            semaphore.Release();
+                        }
                     }
                 }
                 catch (TaskCanceledException)
@@ -592,7 +601,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     XTWindow.GetInstance().SetConnectionState(true);
                     
-                    // Create a new BlockingCollection for the new connection
+                    // Create a new BlockingCollection for the new connection; the previous consumer ends
+                    messageQueue.CompleteAdding();
                     messageQueue = new BlockingCollection<string>();
                     _ = Task.Factory.StartNew(async () =>
                     {
@@ -628,6 +638,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
                 
                 cts = new CancellationTokenSource();
+                webSocket?.Dispose();
                 webSocket = new ClientWebSocket();
             }
             
@@ -748,6 +759,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         private async Task ReceiveMessagesAsync()
         {
             var buffer = new byte[1024 * 32]; // 32KB buffer
+            var decoder = Encoding.UTF8.GetDecoder(); // keeps a character split across chunks
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
             
             StringBuilder messageBuilder = new StringBuilder();
             
@@ -771,8 +784,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                         result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token).ConfigureAwait(false);
                         if (result.MessageType == WebSocketMessageType.Close) return;
 
-                        var chunk = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                        messageBuilder.Append(chunk);
+                        var count = decoder.GetChars(buffer, 0, result.Count, chars, 0);
+                        messageBuilder.Append(chars, 0, count);
                     }
                     while (!result.EndOfMessage);
 

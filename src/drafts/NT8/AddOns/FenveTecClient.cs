@@ -94,8 +94,9 @@ namespace NinjaTrader.NinjaScript.AddOns
                                 {
                                     ["account"] = account.Name,
                                     ["instrument"] = instrumentKey,
-                                    ["instrumentType"] = account.Positions
-                                        .FirstOrDefault(pos => pos.Instrument.FullName == instrumentKey)?.Instrument.MasterInstrument.InstrumentType.ToString() ?? "Unknown",
+                                    ["instrumentType"] = (account.Positions
+                                        .FirstOrDefault(pos => pos.Instrument.FullName == instrumentKey)?.Instrument
+                                        ?? executions.FirstOrDefault(exec => exec.Instrument.FullName == instrumentKey)?.Instrument)?.MasterInstrument.InstrumentType.ToString() ?? "Unknown",
                                     ["marketPosition"] = quantity > 0 ? "Long" : "Short",
                                     ["quantity"] = Math.Abs(quantity),
                                 }

@@ -72,6 +72,26 @@ namespace NinjaTrader.NinjaScript.AddOns
 		}
 
 		/// <summary>
+		/// Finds the first order of any account that matches, each account's orders locked while searched.
+		/// </summary>
+		/// <returns>The <see cref="Order"/> if found, null otherwise.</returns>
+		private Order FindOrder(Func<Order, bool> match)
+		{
+			foreach (Account account in Account.All)
+			{
+				lock (account.Orders)
+				{
+					Order order = account.Orders.FirstOrDefault(match);
+					if (order != null)
+					{
+						return order;
+					}
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
 		/// Places an order.
 		/// </summary>
 		/// <param name="args">JSON-formatted order parameters.</param>
@@ -252,7 +272,11 @@ namespace NinjaTrader.NinjaScript.AddOns
 					response["error"] = "Instrument '" + instrumentName + "' not found";
 					return response;
 				}
-				Position position = account.Positions.FirstOrDefault(p => p.Instrument == instrument);
+				Position position;
+				lock (account.Positions)
+				{
+					position = account.Positions.FirstOrDefault(p => p.Instrument == instrument);
+				}
 				if (position == null)
 				{
 					response["error"] = "No position found for instrument " + instrumentName + " in account '" + accountName + "'";
@@ -372,7 +396,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				else
 				{
 					// No strategyId provided, search all accounts
-					order = Account.All.SelectMany(a => a.Orders).FirstOrDefault(o => o.OrderId == orderId && !Order.IsTerminalState(o.OrderState));
+					order = FindOrder(o => o.OrderId == orderId && !Order.IsTerminalState(o.OrderState));
 				}
 				if (order != null && !Order.IsTerminalState(order.OrderState))
 				{
@@ -572,7 +596,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				else
 				{
 					// No strategyId provided, search all accounts
-					order = Account.All.SelectMany(a => a.Orders).FirstOrDefault(o => o.OrderId == orderId);
+					order = FindOrder(o => o.OrderId == orderId);
 				}
 
 				// Validate order exists and is in a changeable state
