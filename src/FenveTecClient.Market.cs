@@ -21,112 +21,109 @@ internal partial class FenveTecClient
 {
     public JObject ListActiveOrders(JObject args)
     {
-        JObject jObject = new JObject();
+        JObject result = new JObject();
         try
         {
             if (!args.ContainsKey("account"))
             {
-                jObject["error"] = "'account' is required";
-                return jObject;
+                result["error"] = "'account' is required";
+                return result;
             }
 
-            bool flag = !args.ContainsKey("activeOnly") || args["activeOnly"].Value<bool>();
-            args["activeOnly"] = flag;
-            jObject = ListOrders(args);
+            bool activeOnly = !args.ContainsKey("activeOnly") || args["activeOnly"].Value<bool>();
+            args["activeOnly"] = activeOnly;
+            result = ListOrders(args);
         }
         catch (Exception ex)
         {
-            jObject["error"] = ex.Message;
+            result["error"] = ex.Message;
             LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
         }
 
-        return jObject;
+        return result;
     }
 
     public JObject GetOpenPositions(JObject args)
     {
-        JObject jObject = new JObject();
-        JArray jArray = new JArray();
+        JObject result = new JObject();
+        JArray positions = new JArray();
         try
         {
             if (!args.ContainsKey("account"))
             {
-                jObject["error"] = "'account' is required";
-                return jObject;
+                result["error"] = "'account' is required";
+                return result;
             }
 
-            string name = args["account"].ToString();
-            Account account = FindAccountByName(name);
+            string accountName = args["account"].ToString();
+            Account account = FindAccountByName(accountName);
             if (account == null)
             {
-                jObject["error"] = "Account '" + name + "' not found";
-                return jObject;
+                result["error"] = "Account '" + accountName + "' not found";
+                return result;
             }
 
+            foreach (Position position in account.Positions)
             {
-                foreach (Position position in account.Positions)
+                if (position.MarketPosition != MarketPosition.Flat)
                 {
-                    if (position.MarketPosition != MarketPosition.Flat)
-                    {
-                        jArray.Add(GetPositionJson(position));
-                    }
+                    positions.Add(GetPositionJson(position));
                 }
-
-                jObject["positions"] = jArray;
-                return jObject;
             }
+
+            result["positions"] = positions;
+            return result;
         }
         catch (Exception ex)
         {
-            jObject["error"] = ex.Message;
+            result["error"] = ex.Message;
             LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
-            return jObject;
+            return result;
         }
     }
 
     public JObject FrontMonthFutures(JObject args)
     {
-        JObject jObject = new JObject();
-        JArray jArray = new JArray();
+        JObject result = new JObject();
+        JArray instruments = new JArray();
         try
         {
-            string text = (args.ContainsKey("baseInstrument") ? args["baseInstrument"].ToString().Trim() : null);
+            string baseInstrument = args.ContainsKey("baseInstrument") ? args["baseInstrument"].ToString().Trim() : null;
             DateTime utcNow = DateTime.UtcNow;
-            Dictionary<string, List<Instrument>> instrumentGroups = Instrument.All.Where((Instrument i) =>
+            Dictionary<string, List<Instrument>> instrumentGroups = Instrument.All
+                .Where(i => i?.MasterInstrument != null && i.MasterInstrument.InstrumentType == InstrumentType.Future)
+                .ToList().GroupBy(i => i.MasterInstrument.Name, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
+            if (!string.IsNullOrEmpty(baseInstrument))
             {
-                return i?.MasterInstrument != null && i.MasterInstrument.InstrumentType == InstrumentType.Future;
-            }).ToList().GroupBy((Instrument i) => i.MasterInstrument.Name, StringComparer.OrdinalIgnoreCase)
-                .ToDictionary((IGrouping<string, Instrument> g) => g.Key, (IGrouping<string, Instrument> g) => g.ToList(), StringComparer.OrdinalIgnoreCase);
-            if (!string.IsNullOrEmpty(text))
-            {
-                List<Instrument> instruments;
-                if (instrumentGroups.TryGetValue(text, out instruments))
+                List<Instrument> futures;
+                if (instrumentGroups.TryGetValue(baseInstrument, out futures))
                 {
-                    Instrument currentFrontMonthInstrument = GetCurrentFrontMonthInstrument(instruments, utcNow);
+                    Instrument currentFrontMonthInstrument = GetCurrentFrontMonthInstrument(futures, utcNow);
                     if (currentFrontMonthInstrument != null)
                     {
-                        jArray.Add(CreateInstrumentJObject(currentFrontMonthInstrument, utcNow));
+                        instruments.Add(CreateInstrumentJObject(currentFrontMonthInstrument, utcNow));
                     }
                     else
                     {
-                        LogMessage("No front-month instrument found for base instrument '" + text + "'",
+                        LogMessage("No front-month instrument found for base instrument '" + baseInstrument + "'",
                             LogLevel.Error);
                     }
                 }
                 else
                 {
-                    jObject["error"] = "No futures found for the specified base instrument '" + text + "'";
-                    return jObject;
+                    result["error"] = "No futures found for the specified base instrument '" + baseInstrument + "'";
+                    return result;
                 }
             }
             else
             {
                 foreach (KeyValuePair<string, List<Instrument>> instrumentGroup in instrumentGroups)
                 {
-                    Instrument currentFrontMonthInstrument2 = GetCurrentFrontMonthInstrument(instrumentGroup.Value, utcNow);
-                    if (currentFrontMonthInstrument2 != null)
+                    Instrument currentFrontMonthInstrument = GetCurrentFrontMonthInstrument(instrumentGroup.Value, utcNow);
+                    if (currentFrontMonthInstrument != null)
                     {
-                        jArray.Add(CreateInstrumentJObject(currentFrontMonthInstrument2, utcNow));
+                        instruments.Add(CreateInstrumentJObject(currentFrontMonthInstrument, utcNow));
                     }
                     else
                     {
@@ -136,15 +133,15 @@ internal partial class FenveTecClient
                 }
             }
 
-            jObject["instruments"] = jArray;
+            result["instruments"] = instruments;
         }
         catch (Exception ex)
         {
-            jObject["error"] = ex.Message;
+            result["error"] = ex.Message;
             LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
         }
 
-        return jObject;
+        return result;
     }
 
     private Instrument GetCurrentFrontMonthInstrument(List<Instrument> instruments, DateTime nowUtc)
@@ -160,28 +157,28 @@ internal partial class FenveTecClient
                 select i).FirstOrDefault();
         }
 
-        List<Rollover> list = masterInstrument.RolloverCollection.OrderBy((Rollover r) => r.ContractMonth)
+        List<Rollover> rollovers = masterInstrument.RolloverCollection.OrderBy(r => r.ContractMonth)
             .ToList();
         Rollover currentRollover = null;
-        foreach (Rollover item in list)
+        foreach (Rollover rollover in rollovers)
         {
-            DateTime rolloverTime = item.ContractMonth;
-            if (item.Offset > 0.0)
+            DateTime rolloverTime = rollover.ContractMonth;
+            if (rollover.Offset > 0.0)
             {
                 double totalDays = (rolloverTime - DateTime.MinValue).TotalDays;
-                if (item.Offset > totalDays)
+                if (rollover.Offset > totalDays)
                 {
-                    LogMessage(string.Format("Skipping rollover due to large offset for {0}, ContractMonth={1}, Offset={2}", masterInstrument.Name, item.ContractMonth, item.Offset), LogLevel.Warning);
+                    LogMessage(string.Format("Skipping rollover due to large offset for {0}, ContractMonth={1}, Offset={2}", masterInstrument.Name, rollover.ContractMonth, rollover.Offset), LogLevel.Warning);
                     continue;
                 }
 
                 try
                 {
-                    rolloverTime = rolloverTime.AddDays(0.0 - item.Offset);
+                    rolloverTime = rolloverTime.AddDays(-rollover.Offset);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
-                    LogMessage(string.Format("Out of range rollover calculation for {0}, ContractMonth={1}, Offset={2}", masterInstrument.Name, item.ContractMonth, item.Offset), LogLevel.Warning);
+                    LogMessage(string.Format("Out of range rollover calculation for {0}, ContractMonth={1}, Offset={2}", masterInstrument.Name, rollover.ContractMonth, rollover.Offset), LogLevel.Warning);
                     continue;
                 }
             }
@@ -189,159 +186,149 @@ internal partial class FenveTecClient
             if (rolloverTime < DateTime.MinValue) rolloverTime = DateTime.MinValue;
             if (rolloverTime > DateTime.MaxValue) rolloverTime = DateTime.MaxValue;
             if (rolloverTime > nowUtc) break;
-            currentRollover = item;
+            currentRollover = rollover;
         }
 
-        if (currentRollover == null) currentRollover = list.FirstOrDefault();
+        if (currentRollover == null) currentRollover = rollovers.FirstOrDefault();
         if (currentRollover == null) return null;
-        return instruments.FirstOrDefault((Instrument i) => i.Expiry == currentRollover.ContractMonth);
+        return instruments.FirstOrDefault(i => i.Expiry == currentRollover.ContractMonth);
     }
 
     private JObject CreateInstrumentJObject(Instrument instrument, DateTime nowUtc)
     {
         MasterInstrument masterInstrument = instrument.MasterInstrument;
-        Exchange exchange = instrument.Exchange;
-        string text = exchange.ToString();
-        double num = masterInstrument?.PointValue ?? 0.0;
-        double num2 = masterInstrument?.TickSize ?? 0.0;
-        double num3 = ((num2 > 0.0 && num > 0.0) ? (num / (1.0 / num2)) : 0.0);
-        string value;
-        JObject jObject;
+        double pointValue = masterInstrument?.PointValue ?? 0.0;
+        double tickSize = masterInstrument?.TickSize ?? 0.0;
+        double tickValue = tickSize > 0.0 && pointValue > 0.0 ? pointValue / (1.0 / tickSize) : 0.0;
+        JObject json = new JObject
         {
-            DateTime dateTime = instrument.Expiry;
-            dateTime = dateTime.ToUniversalTime();
-            value = dateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-            jObject = new JObject
+            ["baseName"] = masterInstrument.Name,
+            ["fullName"] = instrument.FullName ?? "N/A",
+            ["type"] = masterInstrument.InstrumentType.ToString(),
+            ["exchange"] = instrument.Exchange.ToString(),
+            ["description"] = masterInstrument.Description ?? "N/A",
+            ["tickSize"] = tickSize,
+            ["tickValue"] = tickValue,
+            ["pointValue"] = pointValue,
+            ["tradingHours"] = masterInstrument.TradingHours != null ? masterInstrument.TradingHours.Name : "N/A",
+            ["expiry"] = instrument.Expiry.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
+        };
+        if (masterInstrument?.RolloverCollection != null && masterInstrument.RolloverCollection.Count > 0)
+        {
+            List<Rollover> rollovers = masterInstrument.RolloverCollection.OrderBy(r => r.ContractMonth).ToList();
+            Rollover nextRollover = null;
+            foreach (Rollover rollover in rollovers)
             {
-                ["baseName"] = masterInstrument.Name,
-                ["fullName"] = (instrument.FullName ?? "N/A"),
-                ["type"] = masterInstrument.InstrumentType.ToString(),
-                ["exchange"] = text,
-                ["description"] = (masterInstrument.Description ?? "N/A"),
-                ["tickSize"] = num2,
-                ["tickValue"] = num3,
-                ["pointValue"] = num,
-                ["tradingHours"] = ((masterInstrument.TradingHours != null) ? masterInstrument.TradingHours.Name : "N/A"),
-                ["expiry"] = value
-            };
-            if (masterInstrument?.RolloverCollection != null && masterInstrument.RolloverCollection.Count > 0)
+                DateTime contractMonth = rollover.ContractMonth;
+                if (rollover.Offset > 0.0)
+                {
+                    if (rollover.Offset > (contractMonth - DateTime.MinValue).TotalDays)
+                    {
+                        continue;
+                    }
+
+                    try
+                    {
+                        contractMonth = contractMonth.AddDays(-rollover.Offset);
+                    }
+                    catch (ArgumentOutOfRangeException)
+                    {
+                        continue;
+                    }
+                }
+
+                if (contractMonth > nowUtc)
+                {
+                    nextRollover = rollover;
+                    break;
+                }
+            }
+
+            if (nextRollover != null)
             {
-                List<Rollover> list = masterInstrument.RolloverCollection.OrderBy((Rollover r) => r.ContractMonth).ToList();
-                Rollover nextRollover = null;
-                foreach (Rollover item in list)
+                DateTime rolloverTime = nextRollover.ContractMonth;
+                if (nextRollover.Offset > 0.0)
                 {
-                    DateTime contractMonth = item.ContractMonth;
-                    if (item.Offset > 0.0)
+                    try
                     {
-                        if (item.Offset > (contractMonth - DateTime.MinValue).TotalDays)
-                        {
-                            continue;
-                        }
-
-                        try
-                        {
-                            contractMonth = contractMonth.AddDays(0.0 - item.Offset);
-                        }
-                        catch (ArgumentOutOfRangeException)
-                        {
-                            continue;
-                        }
+                        rolloverTime = rolloverTime.AddDays(-nextRollover.Offset);
                     }
-
-                    if (!(contractMonth <= nowUtc))
+                    catch (ArgumentOutOfRangeException)
                     {
-                        nextRollover = item;
-                        break;
+                        LogMessage(string.Format("Out of range rollover calculation for next rollover of {0}, ContractMonth={1}, Offset={2}", masterInstrument.Name, nextRollover.ContractMonth, nextRollover.Offset), LogLevel.Warning);
                     }
                 }
 
-                if (nextRollover != null)
-                {
-                    DateTime dateTime2 = nextRollover.ContractMonth;
-                    if (nextRollover.Offset > 0.0)
-                    {
-                        try
-                        {
-                            dateTime2 = dateTime2.AddDays(0.0 - nextRollover.Offset);
-                        }
-                        catch (ArgumentOutOfRangeException)
-                        {
-                            LogMessage(string.Format("Out of range rollover calculation for next rollover of {0}, ContractMonth={1}, Offset={2}", masterInstrument.Name, nextRollover.ContractMonth, nextRollover.Offset), LogLevel.Warning);
-                        }
-                    }
-
-                    TimeSpan timeSpan = dateTime2 - nowUtc;
-                    jObject.Add("daysUntilRoll", (int)timeSpan.TotalDays);
-                    Instrument value2 = Instrument.All.FirstOrDefault((Instrument i) => (object)i.MasterInstrument == (object)masterInstrument && i.Expiry.ToUniversalTime() == nextRollover.ContractMonth.ToUniversalTime());
-                    jObject.Add("upcomingFrontMonth", value2?.FullName ?? "N/A");
-                }
-                else
-                {
-                    jObject.Add("daysUntilRoll", -1);
-                    jObject.Add("upcomingFrontMonth", "N/A");
-                }
+                json.Add("daysUntilRoll", (int)(rolloverTime - nowUtc).TotalDays);
+                Instrument upcomingFrontMonth = Instrument.All.FirstOrDefault(i => (object)i.MasterInstrument == (object)masterInstrument && i.Expiry.ToUniversalTime() == nextRollover.ContractMonth.ToUniversalTime());
+                json.Add("upcomingFrontMonth", upcomingFrontMonth?.FullName ?? "N/A");
             }
             else
             {
-                jObject.Add("daysUntilRoll", -1);
-                jObject.Add("upcomingFrontMonth", "N/A");
+                json.Add("daysUntilRoll", -1);
+                json.Add("upcomingFrontMonth", "N/A");
             }
         }
+        else
+        {
+            json.Add("daysUntilRoll", -1);
+            json.Add("upcomingFrontMonth", "N/A");
+        }
 
-        return jObject;
+        return json;
     }
 
     public JObject GetQuote(JObject args)
     {
-        JObject jObject = new JObject();
+        JObject result = new JObject();
         try
         {
             if (!args.ContainsKey("account"))
             {
-                jObject["error"] = "'account' is required";
-                return jObject;
+                result["error"] = "'account' is required";
+                return result;
             }
 
             if (!args.ContainsKey("instrument"))
             {
-                jObject["error"] = "'instrument' is required";
-                return jObject;
+                result["error"] = "'instrument' is required";
+                return result;
             }
 
-            string text = args["account"].ToString();
-            string text2 = args["instrument"].ToString();
-            Account account = FindAccountByName(text);
+            string accountName = args["account"].ToString();
+            string instrumentName = args["instrument"].ToString();
+            Account account = FindAccountByName(accountName);
             if (account == null)
             {
-                jObject["error"] = "Account '" + text + "' not found";
-                return jObject;
+                result["error"] = "Account '" + accountName + "' not found";
+                return result;
             }
 
             if (account.Connection == null || account.Connection.Status != ConnectionStatus.Connected)
             {
-                jObject["error"] = "Account '" + text + "' is not connected to live data";
-                return jObject;
+                result["error"] = "Account '" + accountName + "' is not connected to live data";
+                return result;
             }
 
             if (account.Connection.PriceStatus != ConnectionStatus.Connected)
             {
-                jObject["error"] = "Price feed is not connected";
-                return jObject;
+                result["error"] = "Price feed is not connected";
+                return result;
             }
 
-            Instrument instrument = Instrument.GetInstrument(text2, false);
+            Instrument instrument = Instrument.GetInstrument(instrumentName, false);
             if (instrument == null)
             {
-                jObject["error"] = "Instrument '" + text2 + "' not found";
-                return jObject;
+                result["error"] = "Instrument '" + instrumentName + "' not found";
+                return result;
             }
 
             MarketData marketData = instrument.MarketData;
             MasterInstrument masterInstrument = instrument.MasterInstrument;
             if (marketData == null || masterInstrument == null)
             {
-                jObject["error"] = "Market data or instrument master data is unavailable";
-                return jObject;
+                result["error"] = "Market data or instrument master data is unavailable";
+                return result;
             }
 
             instrument.MarketData.Update += OnMarketData;
@@ -349,88 +336,54 @@ internal partial class FenveTecClient
             {
                 if (quoteDelay * i > 1000) break;
                 Thread.Sleep(quoteDelay);
-                if (marketData != null && (marketData.Last?.Time.ToString()) != null)
+                if (marketData != null && marketData.Last?.Time.ToString() != null)
                 {
                     string format = "MM/dd/yyyy hh:mm:ss tt";
-                    string value = marketData.Last.Time.ToString(format, CultureInfo.InvariantCulture);
-                    string newValue = instrument.Expiry.ToString(format, CultureInfo.InvariantCulture);
-                    DateTime dateTime2 = marketData.Last.Time.ToUniversalTime();
-                    string quoteTime = dateTime2.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    string quoteTime = marketData.Last.Time.ToString(format, CultureInfo.InvariantCulture);
+                    string expiration = instrument.Expiry.ToString(format, CultureInfo.InvariantCulture);
+                    string quoteTimeUtc = marketData.Last.Time.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-                    double num = 0.0;
-                    double num2 = masterInstrument?.PointValue ?? 0.0;
-                    double num3 = masterInstrument?.TickSize ?? 0.0;
-                    if (num3 > 0.0 && num2 > 0.0) num = num2 / (1.0 / num3);
-                    JObject jObject2 = new JObject
+                    double tickValue = 0.0;
+                    double pointValue = masterInstrument?.PointValue ?? 0.0;
+                    double tickSize = masterInstrument?.TickSize ?? 0.0;
+                    if (tickSize > 0.0 && pointValue > 0.0) tickValue = pointValue / (1.0 / tickSize);
+                    result = new JObject
                     {
-                        ["instrument"] = text2
+                        ["instrument"] = instrumentName
                     };
-                    jObject2.Add("description", masterInstrument?.Description ?? "N/A");
-                    JObject jObject3 = jObject2;
-                    string propertyName = "type";
-                    JObject jObject4 = jObject3;
-                    string propertyName2 = propertyName;
-                    string value2;
-                    if (masterInstrument == null)
-                    {
-                        value2 = null;
-                    }
-                    else
-                    {
-                        InstrumentType instrumentType = masterInstrument.InstrumentType;
-                        value2 = instrumentType.ToString();
-                    }
-
-                    jObject4.Add(propertyName2, value2 ?? "N/A");
-                    JObject obj = jObject3;
-                    string propertyName3 = "bid";
-                    obj.Add(propertyName3, marketData?.Bid?.Price ?? 0.0);
-                    JObject obj2 = jObject3;
-                    string propertyName4 = "ask";
-                    obj2.Add(propertyName4, marketData?.Ask?.Price ?? 0.0);
-                    JObject obj3 = jObject3;
-                    string propertyName5 = "last";
-                    obj3.Add(propertyName5, marketData?.Last?.Price ?? 0.0);
-                    JObject obj4 = jObject3;
-                    string propertyName6 = "open";
-                    obj4.Add(propertyName6, marketData?.Opening?.Price ?? 0.0);
-                    JObject obj5 = jObject3;
-                    string propertyName7 = "high";
-                    obj5.Add(propertyName7, marketData?.DailyHigh?.Price ?? 0.0);
-                    JObject obj6 = jObject3;
-                    string propertyName8 = "low";
-                    obj6.Add(propertyName8, marketData?.DailyLow?.Price ?? 0.0);
-                    JObject obj7 = jObject3;
-                    string propertyName9 = "close";
-                    obj7.Add(propertyName9, marketData?.LastClose?.Price ?? 0.0);
-                    JObject obj8 = jObject3;
-                    string propertyName10 = "volume";
-                    long? volume = marketData?.DailyVolume?.Volume;
-                    obj8.Add(propertyName10, volume ?? 0L);
-                    jObject3.Add("tickSize", masterInstrument?.TickSize ?? 0.0);
-                    jObject3.Add("tickValue", num);
-                    jObject3.Add("pointValue", masterInstrument?.PointValue ?? 0.0);
-                    jObject3.Add("exchange", instrument.Exchange.ToString());
-                    jObject3.Add("expiration", newValue);
-                    jObject3.Add("tradingHours", masterInstrument?.TradingHours?.Name ?? "N/A");
-                    jObject3.Add("quoteTime", value);
-                    jObject3.Add("quoteTimeUtc", quoteTime);
-                    jObject3.Add("epoch", GetUnixEpochTime(DateTime.Now));
-                    jObject = jObject3;
-                    instrument.MarketData.Update -= new EventHandler<MarketDataEventArgs>(OnMarketData);
-                    return jObject;
+                    result.Add("description", masterInstrument?.Description ?? "N/A");
+                    result.Add("type", masterInstrument?.InstrumentType.ToString() ?? "N/A");
+                    result.Add("bid", marketData?.Bid?.Price ?? 0.0);
+                    result.Add("ask", marketData?.Ask?.Price ?? 0.0);
+                    result.Add("last", marketData?.Last?.Price ?? 0.0);
+                    result.Add("open", marketData?.Opening?.Price ?? 0.0);
+                    result.Add("high", marketData?.DailyHigh?.Price ?? 0.0);
+                    result.Add("low", marketData?.DailyLow?.Price ?? 0.0);
+                    result.Add("close", marketData?.LastClose?.Price ?? 0.0);
+                    result.Add("volume", marketData?.DailyVolume?.Volume ?? 0L);
+                    result.Add("tickSize", masterInstrument?.TickSize ?? 0.0);
+                    result.Add("tickValue", tickValue);
+                    result.Add("pointValue", masterInstrument?.PointValue ?? 0.0);
+                    result.Add("exchange", instrument.Exchange.ToString());
+                    result.Add("expiration", expiration);
+                    result.Add("tradingHours", masterInstrument?.TradingHours?.Name ?? "N/A");
+                    result.Add("quoteTime", quoteTime);
+                    result.Add("quoteTimeUtc", quoteTimeUtc);
+                    result.Add("epoch", GetUnixEpochTime(DateTime.Now));
+                    instrument.MarketData.Update -= OnMarketData;
+                    return result;
                 }
             }
 
-            instrument.MarketData.Update -= new EventHandler<MarketDataEventArgs>(OnMarketData);
-            jObject["error"] = "Market data unavailable for '" + text2 + "'";
-            return jObject;
+            instrument.MarketData.Update -= OnMarketData;
+            result["error"] = "Market data unavailable for '" + instrumentName + "'";
+            return result;
         }
         catch (Exception ex)
         {
-            jObject["error"] = ex.Message;
+            result["error"] = ex.Message;
             LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
-            return jObject;
+            return result;
         }
     }
 
