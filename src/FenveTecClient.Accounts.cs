@@ -23,7 +23,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (!args.ContainsKey("account") || !args.ContainsKey("instrument"))
 				{
-					result["error"] = (JToken)"'account' and 'instrument' are required";
+					result["error"] = "'account' and 'instrument' are required";
 					return result;
 				}
 				string name = args["account"].ToString();
@@ -31,37 +31,37 @@ namespace NinjaTrader.NinjaScript.AddOns
 				Account account = FindAccountByName(name);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + name + "' not found");
+					result["error"] = "Account '" + name + "' not found";
 					return result;
 				}
 				Instrument instrument = Instrument.GetInstrument(instrumentName, false);
 				if (instrument == null)
 				{
-					result["error"] = (JToken)("Instrument '" + instrumentName + "' not found");
+					result["error"] = "Instrument '" + instrumentName + "' not found";
 					return result;
 				}
 				lock (account.Positions)
 				{
-					List<Position> positions = account.Positions.Where((Position p) => p.Instrument == instrument).ToList();
+					List<Position> positions = account.Positions.Where(p => p.Instrument == instrument).ToList();
 					if (positions.Any())
 					{
-						account.Flatten((ICollection<Instrument>)new Instrument[1] { instrument });
+						account.Flatten(new[] { instrument });
 						foreach (Position position in positions)
 						{
-							closedPositions.Add((JToken)GetPositionJson(position));
+							closedPositions.Add(GetPositionJson(position));
 						}
 					}
 					else
 					{
-						result["error"] = (JToken)("No positions found for instrument '" + instrumentName + "'");
+						result["error"] = "No positions found for instrument '" + instrumentName + "'";
 						return result;
 					}
 				}
-				result["closedPositions"] = (JToken)closedPositions;
+				result["closedPositions"] = closedPositions;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -73,7 +73,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			try
 			{
 				string strategyId = args["strategyId"].ToString();
-				string signalName = ((!args.ContainsKey("signalName")) ? "Close" : args["signalName"].ToString());
+				string signalName = !args.ContainsKey("signalName") ? "Close" : args["signalName"].ToString();
 				foreach (Account account in Account.All)
 				{
 					lock (account.Strategies)
@@ -83,17 +83,17 @@ namespace NinjaTrader.NinjaScript.AddOns
 							if (strategy.Id.ToString() == strategyId)
 							{
 								strategy.CloseStrategy(signalName);
-								result["strategyId"] = (JToken)strategyId;
+								result["strategyId"] = strategyId;
 								return result;
 							}
 						}
 					}
 				}
-				result["error"] = (JToken)("Strategy '" + strategyId + "' not found");
+				result["error"] = "Strategy '" + strategyId + "' not found";
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -107,15 +107,15 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (args == null || !args.ContainsKey("account"))
 				{
-					result["error"] = (JToken)"'account' is required";
+					result["error"] = "'account' is required";
 					return result;
 				}
 				string name = args["account"].ToString();
-				string instrumentName = (args.ContainsKey("instrument") ? args["instrument"].ToString() : null);
+				string instrumentName = args.ContainsKey("instrument") ? args["instrument"].ToString() : null;
 				Account account = FindAccountByName(name);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + name + "' not found");
+					result["error"] = "Account '" + name + "' not found";
 					return result;
 				}
 				if (!string.IsNullOrEmpty(instrumentName))
@@ -123,18 +123,18 @@ namespace NinjaTrader.NinjaScript.AddOns
 					Instrument instrument = Instrument.GetInstrument(instrumentName, false);
 					if (instrument == null)
 					{
-						result["error"] = (JToken)("Instrument '" + instrumentName + "' not found");
+						result["error"] = "Instrument '" + instrumentName + "' not found";
 						return result;
 					}
 					lock (account.Positions)
 					{
-						List<Position> positions = account.Positions.Where((Position p) => p.Instrument == instrument).ToList();
+						List<Position> positions = account.Positions.Where(p => p.Instrument == instrument).ToList();
 						if (positions.Any())
 						{
-							account.Flatten((ICollection<Instrument>)positions.Select((Position p) => p.Instrument).ToArray());
+							account.Flatten(positions.Select(p => p.Instrument).ToArray());
 							foreach (Position position in positions)
 							{
-								closedPositions.Add((JToken)GetPositionJson(position));
+								closedPositions.Add(GetPositionJson(position));
 							}
 						}
 					}
@@ -142,17 +142,17 @@ namespace NinjaTrader.NinjaScript.AddOns
 				else if (account.Positions.Any())
 				{
 					List<Position> allPositions = account.Positions.ToList();
-					account.Flatten((ICollection<Instrument>)account.Positions.Select((Position p) => p.Instrument).ToArray());
+					account.Flatten(account.Positions.Select(p => p.Instrument).ToArray());
 					foreach (Position position in allPositions)
 					{
-						closedPositions.Add((JToken)GetPositionJson(position));
+						closedPositions.Add(GetPositionJson(position));
 					}
 				}
-				result["closedPositions"] = (JToken)closedPositions;
+				result["closedPositions"] = closedPositions;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -169,13 +169,13 @@ namespace NinjaTrader.NinjaScript.AddOns
 				{
 					lock (account.Orders)
 					{
-						List<Order> activeOrders = account.Orders.Where((Order order) => !Order.IsTerminalState(order.OrderState)).ToList();
+						List<Order> activeOrders = account.Orders.Where(order => !Order.IsTerminalState(order.OrderState)).ToList();
 						if (activeOrders.Any())
 						{
-							account.Cancel((IEnumerable<Order>)activeOrders.ToArray());
+							account.Cancel(activeOrders.ToArray());
 							foreach (Order order in activeOrders)
 							{
-								orderIds.Add((JToken)order.OrderId);
+								orderIds.Add(order.OrderId);
 							}
 						}
 					}
@@ -185,20 +185,20 @@ namespace NinjaTrader.NinjaScript.AddOns
 						foreach (Position position in account.Positions)
 						{
 							instruments.Add(position.Instrument);
-							closedPositions.Add((JToken)GetPositionJson(position));
+							closedPositions.Add(GetPositionJson(position));
 						}
 						if (instruments.Count > 0)
 						{
-							account.Flatten((ICollection<Instrument>)instruments.ToArray());
+							account.Flatten(instruments.ToArray());
 						}
 					}
 				}
-				result["orderIds"] = (JToken)orderIds;
-				result["closedPositions"] = (JToken)closedPositions;
+				result["orderIds"] = orderIds;
+				result["closedPositions"] = closedPositions;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -206,7 +206,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 		private string GenerateRandomString(int length)
 		{
-			return new string(Enumerable.Repeat("AaBbCcDdErFfGgHhIiJjKkLlMmNnOoPpQqRrSsTtUuVvWwXxYyZz0123456789", length).Select((string s) => s[random.Next(s.Length)]).ToArray());
+			return new string(Enumerable.Repeat("AaBbCcDdErFfGgHhIiJjKkLlMmNnOoPpQqRrSsTtUuVvWwXxYyZz0123456789", length).Select(s => s[random.Next(s.Length)]).ToArray());
 		}
 
 		public async void WriteOrderInstructionFile(JObject args)
@@ -215,10 +215,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (args.TryGetValue("command", out var commandToken) && commandToken.Type == JTokenType.String)
 				{
-					string command = ((object)commandToken).ToString();
+					string command = commandToken.ToString();
 					string suffix = GenerateRandomString(16);
 					string path = "oif_" + suffix + ".txt";
-					string filePath = Path.Combine(new string[3] { NinjaTrader.Core.Globals.UserDataDir, "incoming", path });
+					string filePath = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, "incoming", path);
 					using (StreamWriter writer = new StreamWriter(filePath, append: false, Encoding.UTF8))
 					{
 						await writer.WriteAsync(command).ConfigureAwait(continueOnCapturedContext: false);
@@ -240,9 +240,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			return new JObject
 			{
-				{ "pong", (JToken)true },
-				{ "version", (JToken)version },
-				{ "user", (JToken)user }
+				{ "pong", true },
+				{ "version", version },
+				{ "user", user }
 			};
 		}
 
@@ -254,20 +254,20 @@ namespace NinjaTrader.NinjaScript.AddOns
 				string accountName = args["account"]?.ToString();
 				if (string.IsNullOrEmpty(accountName))
 				{
-					result["error"] = (JToken)"Account name is required";
+					result["error"] = "Account name is required";
 					return result;
 				}
 				Account account = FindAccountByName(accountName);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + accountName + "' not found");
+					result["error"] = "Account '" + accountName + "' not found";
 					return result;
 				}
 				result = GetAccountJson(account);
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -283,20 +283,17 @@ namespace NinjaTrader.NinjaScript.AddOns
 				{
 					JObject accountJson = new JObject
 					{
-						{ "id", (JToken)account.Id },
-						{ "name", (JToken)account.Name },
-						{
-							"status",
-							(JToken)account.AccountStatus.ToString()
-						}
+						{ "id", account.Id },
+						{ "name", account.Name },
+						{ "status", account.AccountStatus.ToString() }
 					};
-					accounts.Add((JToken)accountJson);
+					accounts.Add(accountJson);
 				}
-				result["accounts"] = (JToken)accounts;
+				result["accounts"] = accounts;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -311,28 +308,28 @@ namespace NinjaTrader.NinjaScript.AddOns
 				string instrumentName = args["instrument"]?.ToString();
 				if (string.IsNullOrEmpty(accountName) || string.IsNullOrEmpty(instrumentName))
 				{
-					result["error"] = (JToken)"Account name and instrument name are required";
+					result["error"] = "Account name and instrument name are required";
 					return result;
 				}
 				Account account = FindAccountByName(accountName);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + accountName + "' not found");
+					result["error"] = "Account '" + accountName + "' not found";
 					return result;
 				}
-				Position position = account.Positions.FirstOrDefault((Position p) => p.Instrument.FullName == instrumentName);
+				Position position = account.Positions.FirstOrDefault(p => p.Instrument.FullName == instrumentName);
 				if (position != null)
 				{
 					result = GetPositionJson(position);
 				}
 				else
 				{
-					result["error"] = (JToken)("Position for instrument '" + instrumentName + "' not found in account '" + accountName + "'");
+					result["error"] = "Position for instrument '" + instrumentName + "' not found in account '" + accountName + "'";
 				}
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -347,24 +344,24 @@ namespace NinjaTrader.NinjaScript.AddOns
 				string accountName = args["account"]?.ToString();
 				if (string.IsNullOrEmpty(accountName))
 				{
-					result["error"] = (JToken)"Account name is required";
+					result["error"] = "Account name is required";
 					return result;
 				}
 				Account account = FindAccountByName(accountName);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + accountName + "' not found");
+					result["error"] = "Account '" + accountName + "' not found";
 					return result;
 				}
 				foreach (Position position in account.Positions)
 				{
-					positions.Add((JToken)GetPositionJson(position));
+					positions.Add(GetPositionJson(position));
 				}
-				result["positions"] = (JToken)positions;
+				result["positions"] = positions;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -378,20 +375,20 @@ namespace NinjaTrader.NinjaScript.AddOns
 				string orderId = args["orderId"]?.ToString();
 				if (string.IsNullOrEmpty(orderId))
 				{
-					result["error"] = (JToken)"Order ID is required";
+					result["error"] = "Order ID is required";
 					return result;
 				}
-				Order order = FindOrder((Order o) => o.OrderId == orderId);
+				Order order = FindOrder(o => o.OrderId == orderId);
 				if (order == null)
 				{
-					result["error"] = (JToken)("Order '" + orderId + "' not found");
+					result["error"] = "Order '" + orderId + "' not found";
 					return result;
 				}
 				result = GetOrderJson(order);
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -404,32 +401,32 @@ namespace NinjaTrader.NinjaScript.AddOns
 			try
 			{
 				string accountName = args["account"]?.ToString();
-				int secondsAgo = (args.ContainsKey("lookbackTime") ? args["lookbackTime"].Value<int>() : int.MaxValue);
+				int secondsAgo = args.ContainsKey("lookbackTime") ? args["lookbackTime"].Value<int>() : int.MaxValue;
 				bool activeOnly = !args.ContainsKey("activeOnly") || args["activeOnly"].Value<bool>();
 				if (string.IsNullOrEmpty(accountName))
 				{
-					result["error"] = (JToken)"Account name is required";
+					result["error"] = "Account name is required";
 					return result;
 				}
 				Account account = FindAccountByName(accountName);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + accountName + "' not found");
+					result["error"] = "Account '" + accountName + "' not found";
 					return result;
 				}
 				DateTime now = DateTime.Now;
 				foreach (Order order in account.Orders)
 				{
-					if ((!activeOnly || !Order.IsTerminalState(order.OrderState)) && (now - order.Time).TotalSeconds <= (double)secondsAgo)
+					if ((!activeOnly || !Order.IsTerminalState(order.OrderState)) && (now - order.Time).TotalSeconds <= secondsAgo)
 					{
-						orders.Add((JToken)GetOrderJson(order));
+						orders.Add(GetOrderJson(order));
 					}
 				}
-				result["orders"] = (JToken)orders;
+				result["orders"] = orders;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -443,20 +440,20 @@ namespace NinjaTrader.NinjaScript.AddOns
 				string strategyId = args["strategyId"]?.ToString();
 				if (string.IsNullOrEmpty(strategyId))
 				{
-					result["error"] = (JToken)"Strategy ID is required";
+					result["error"] = "Strategy ID is required";
 					return result;
 				}
-				StrategyBase strategyBase = Account.All.SelectMany((Account a) => a.Strategies).FirstOrDefault((StrategyBase s) => s.Id.ToString() == strategyId);
+				StrategyBase strategyBase = Account.All.SelectMany(a => a.Strategies).FirstOrDefault(s => s.Id.ToString() == strategyId);
 				if (strategyBase == null)
 				{
-					result["error"] = (JToken)("Strategy '" + strategyId + "' not found");
+					result["error"] = "Strategy '" + strategyId + "' not found";
 					return result;
 				}
 				result = GetStrategyJson(strategyBase);
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -470,28 +467,28 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (!args.ContainsKey("account"))
 				{
-					result["error"] = (JToken)"'account' is required";
+					result["error"] = "'account' is required";
 					return result;
 				}
 				string accountName = args["account"].ToString();
 				Account account = FindAccountByName(accountName);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + accountName + "' not found");
+					result["error"] = "Account '" + accountName + "' not found";
 					return result;
 				}
 				foreach (StrategyBase strategy in account.Strategies)
 				{
 					if (!strategy.IsTerminal)
 					{
-						strategies.Add((JToken)GetStrategyJson(strategy));
+						strategies.Add(GetStrategyJson(strategy));
 					}
 				}
-				result["strategies"] = (JToken)strategies;
+				result["strategies"] = strategies;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -504,24 +501,23 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (!args.ContainsKey("executionId"))
 				{
-					result["error"] = (JToken)"'executionId' is required";
+					result["error"] = "'executionId' is required";
 					return result;
 				}
 				string executionId = args["executionId"].ToString();
 				foreach (Account account in Account.All)
 				{
-					Execution execution = account.Executions.FirstOrDefault((Execution ex) => ex.ExecutionId.Equals(executionId, StringComparison.OrdinalIgnoreCase));
+					Execution execution = account.Executions.FirstOrDefault(ex => ex.ExecutionId.Equals(executionId, StringComparison.OrdinalIgnoreCase));
 					if (execution != null)
 					{
-						result = GetExecutionJson(execution);
-						return result;
+						return GetExecutionJson(execution);
 					}
 				}
-				result["error"] = (JToken)("Execution with ID '" + executionId + "' not found");
+				result["error"] = "Execution with ID '" + executionId + "' not found";
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -535,12 +531,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (!args.ContainsKey("account"))
 				{
-					result["error"] = (JToken)"'account' is required";
+					result["error"] = "'account' is required";
 					return result;
 				}
 				if (!args.ContainsKey("lookbackTime"))
 				{
-					result["error"] = (JToken)"'lookbackTime' is required";
+					result["error"] = "'lookbackTime' is required";
 					return result;
 				}
 				string accountName = args["account"].ToString();
@@ -548,19 +544,19 @@ namespace NinjaTrader.NinjaScript.AddOns
 				Account account = FindAccountByName(accountName);
 				if (account == null)
 				{
-					result["error"] = (JToken)("Account '" + accountName + "' not found");
+					result["error"] = "Account '" + accountName + "' not found";
 					return result;
 				}
 				DateTime currentTime = DateTime.Now;
-				foreach (JObject executionJson in account.Executions.Where((Execution execution) => (currentTime - execution.Time).TotalSeconds <= (double)lookbackTime).Select(GetExecutionJson))
+				foreach (JObject executionJson in account.Executions.Where(execution => (currentTime - execution.Time).TotalSeconds <= lookbackTime).Select(GetExecutionJson))
 				{
-					executions.Add((JToken)executionJson);
+					executions.Add(executionJson);
 				}
-				result["executions"] = (JToken)executions;
+				result["executions"] = executions;
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -573,21 +569,21 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (!args.ContainsKey("snapshot"))
 				{
-					result["error"] = (JToken)"'snapshot' is required";
+					result["error"] = "'snapshot' is required";
 					return result;
 				}
 				if (!args.ContainsKey("lookbackTime"))
 				{
-					result["error"] = (JToken)"'lookbackTime' is required";
+					result["error"] = "'lookbackTime' is required";
 					return result;
 				}
 				string snapshot = args["snapshot"].ToString();
-				int newLookbackTime = args["lookbackTime"].Value<int>();
-				result = GetSummaryData(snapshot, newLookbackTime);
+				int lookbackTime = args["lookbackTime"].Value<int>();
+				result = GetSummaryData(snapshot, lookbackTime);
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
@@ -600,21 +596,21 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				if (!args.ContainsKey("orderId"))
 				{
-					result["error"] = (JToken)"'orderId' is required";
+					result["error"] = "'orderId' is required";
 					return result;
 				}
 				string orderId = args["orderId"].ToString();
-				Order order = FindOrder((Order o) => o.OrderId == orderId);
+				Order order = FindOrder(o => o.OrderId == orderId);
 				if (order == null)
 				{
-					result["error"] = (JToken)("Order '" + orderId + "' not found");
+					result["error"] = "Order '" + orderId + "' not found";
 					return result;
 				}
-				result["status"] = (JToken)order.OrderState.ToString();
+				result["status"] = order.OrderState.ToString();
 			}
 			catch (Exception ex)
 			{
-				result["error"] = (JToken)ex.Message;
+				result["error"] = ex.Message;
 				LogMessage("Stack Trace: (" + ex.Message + ") " + ex.StackTrace, LogLevel.Error);
 			}
 			return result;
