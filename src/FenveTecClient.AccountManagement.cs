@@ -340,7 +340,7 @@ Raw Values = {mgmt.ToString(Newtonsoft.Json.Formatting.Indented)}", LogLevel.Inf
 									// AUTO CLOSE => Close all current orders and positions
 									if (autoClose && allowExecution)
 									{
-										if (((inProfit && profitClose) || (inLoss && lossClose)))
+										if ((inProfit && profitClose) || (inLoss && lossClose))
 										{
 											message += autoClose ? $" -> Closing all positions and canceling all orders\n" : "";
 											GetInstance().Flatten(xargs);
@@ -372,7 +372,7 @@ Raw Values = {mgmt.ToString(Newtonsoft.Json.Formatting.Indented)}", LogLevel.Inf
 								}
 							}
 						}
-					} // // END: loop over targets
+					} // END: loop over targets
 
 					if (report && reports.Count > 0) {
 

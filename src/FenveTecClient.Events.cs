@@ -418,8 +418,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					// Update the local log.
 					Application.Current.Dispatcher.BeginInvoke ((Action) (() =>
 					{
-						XTWindow instance = XTWindow.GetInstance();
-						instance?.AppendLog ($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}] {message}");
+						XTWindow.GetInstance()?.AppendLog ($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}] {message}");
 					}), System.Windows.Threading.DispatcherPriority.Background);
 				}
 			}
@@ -452,12 +451,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 			try
 			{
-				string    requestBody = logJson.ToString();
-
 				// Extract token from user JSON
 				var token = user?["token"]?.ToString();
 
-				HttpContent httpContent = new StringContent (requestBody, Encoding.UTF8, "application/json");
+				HttpContent httpContent = new StringContent (logJson.ToString(), Encoding.UTF8, "application/json");
 
 				// Add authorization header if token exists
 				httpContent.Headers.Add ("x-origin",  "addon");
@@ -487,7 +484,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			bool orders      = false;
 			bool accounts    = false;
 
-			if (!(string.IsNullOrEmpty (subscriptions)))
+			if (!string.IsNullOrEmpty (subscriptions))
 			{
 				string[] optionsArray = subscriptions.Split (',');
 				foreach (string option in optionsArray)

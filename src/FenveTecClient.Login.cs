@@ -48,12 +48,12 @@ namespace NinjaTrader.NinjaScript.AddOns
                 _lock.EnterWriteLock();
                 try
                 {
-                    var _debugToken = newConfig["config"]["debug"];
-                    var _debug = _debugToken == null ? false : _debugToken.Value<bool>();
+                    var debugToken = newConfig["config"]["debug"];
+                    var debug = debugToken == null ? false : debugToken.Value<bool>();
 
                     _currentConfig = (JObject)newConfig.DeepClone();
 
-                    if (_debug == true)
+                    if (debug == true)
                     {
                         GetInstance().LogMessage("Acct Management config updated", LogLevel.Info);
                     }

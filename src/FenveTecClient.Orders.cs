@@ -187,7 +187,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 						account.Submit(new[] { order });
 					}
 				}
-				response["orderId"] = order.OrderId.ToString();
+				response["orderId"] = order.OrderId;
 			}
 			catch (System.Exception ex)
 			{
@@ -640,7 +640,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				lock (order.Account.Orders)
 				{
 					order.Account.Change(new[] { order });
-					response["orderId"] = order.OrderId.ToString();
+					response["orderId"] = order.OrderId;
 				}
 			}
 			catch (System.Exception ex)

@@ -126,10 +126,10 @@ namespace NinjaTrader.NinjaScript.AddOns
                         {
                             ["realizedProfitWithCommission"] = Math.Round(sp.NetProfit, 2, MidpointRounding.AwayFromZero),
                             ["realizedProfitNoCommission"] = Math.Round(sp.NetProfit + sp.TotalCommission, 2, MidpointRounding.AwayFromZero),
-                            ["unrealizedProfitWithCommission"] = Math.Round(unrealizedProfitLossPositions - (((double?)additionalFields.SelectToken("item.commission")?.Value<double>() ?? 0) - sp.TotalCommission), 2, MidpointRounding.AwayFromZero),
+                            ["unrealizedProfitWithCommission"] = Math.Round(unrealizedProfitLossPositions - ((additionalFields.SelectToken("item.commission")?.Value<double>() ?? 0) - sp.TotalCommission), 2, MidpointRounding.AwayFromZero),
                             ["unrealizedProfitNoCommission"] = Math.Round(unrealizedProfitLossPositions, 2, MidpointRounding.AwayFromZero),
                             ["realizedCommission"] = Math.Round(sp.TotalCommission, 2, MidpointRounding.AwayFromZero),
-                            ["unrealizedCommission"] = Math.Round(((double?)additionalFields.SelectToken("item.commission")?.Value<double>() ?? 0) - sp.TotalCommission, 2, MidpointRounding.AwayFromZero),
+                            ["unrealizedCommission"] = Math.Round((additionalFields.SelectToken("item.commission")?.Value<double>() ?? 0) - sp.TotalCommission, 2, MidpointRounding.AwayFromZero),
                         },
                         ["account"] = additionalFields,
                         ["unrealizedProfitLoss"] = unrealizedProfitLossPositions,

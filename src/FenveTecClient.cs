@@ -359,13 +359,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             {
                 var dialog = new EmailPasswordDialog(email, password, rememberMe, autoStart);
 
-                var showingDialog = false;
-
                 // Show credentials dialog while FenveTec is not running
                 // Do not show if credentials were already saved as a registry key.
                 if (email == null && password == null && showDialog)
                 {
-                    showingDialog = true;
                     isPrompting = true;
                     
                     XTWindow.GetInstance().SetConnectionState(false);
@@ -555,7 +552,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private bool showReconMessages()
         {
-            return lastReconTime == 0 || (GetUnixEpochTime(DateTime.Now) - (lastReconTime) > hideReconTimeout);
+            return lastReconTime == 0 || (GetUnixEpochTime(DateTime.Now) - lastReconTime > hideReconTimeout);
         }
         
         private async Task KeepAliveAsync(CancellationToken cancellationToken)
@@ -726,8 +723,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             foreach (var kvp in message)
                 payload[kvp.Key] = kvp.Value;
             
-            var ms = payload.ToString();
-            var encodedMessage = Encoding.UTF8.GetBytes(ms);
+            var encodedMessage = Encoding.UTF8.GetBytes(payload.ToString());
             
             await semaphore.WaitAsync().ConfigureAwait(false);
             try
